@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using SignagePlayerV2;
 using Xunit;
 
 namespace SignagePlayerV2.Tests;
